@@ -410,7 +410,7 @@ namespace LandeLia
         private void ApplyScale()
         {
             int dpi = 96;
-            try { dpi = DeviceDpi; } catch { }
+            try { dpi = ReadDeviceDpi(); } catch { }
             // Never below 1, so the layout never shrinks below its 96-dpi size. DeviceDpi can
             // throw before a handle exists, in which case 96 is used.
             _scale = Math.Max(1f, dpi / 96f);
@@ -426,6 +426,10 @@ namespace LandeLia
             _btnZoomOut.Fit(_scale);
             LayoutToolbar();
         }
+
+        // On its own, so that a runtime without Control.DeviceDpi (Mono) fails this call inside
+        // ApplyScale's try, not the compilation of ApplyScale itself.
+        private int ReadDeviceDpi() { return DeviceDpi; }
 
         protected override void OnHandleCreated(EventArgs e)
         {
