@@ -10,7 +10,9 @@ namespace QuadatoPDF
     {
         private static int Main(string[] args)
         {
-            string line = string.Join(" ", args);
+            // An argument with a space is written quoted, as it was passed.
+            string[] shown = Array.ConvertAll(args, a => a.IndexOf(' ') >= 0 ? "\"" + a + "\"" : a);
+            string line = string.Join(" ", shown);
             Console.WriteLine(line);
             File.AppendAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "QuadatoPDF.calls.txt"),
                 line + Environment.NewLine);
