@@ -30,9 +30,12 @@ namespace LandeLia.Tests
         [Fact]
         public void ShortReadFailsTheOpenInsteadOfShowingPartialData()
         {
-            byte[] pdf = TestPdf.Make(2);
-            Assert.Throws<PdfOpenException>(() => PdfDocument.Open(new CutSource(pdf, pdf.Length - 40)));
-            using (PdfDocument doc = PdfDocument.Open(new CutSource(pdf, pdf.Length)))
+            // Only trailing padding is missing: partial data would still open, the short read must not.
+            byte[] pdf = TestPdf.Make(2), padded = new byte[pdf.Length + 300];
+            Array.Copy(pdf, padded, pdf.Length);
+            for (int i = pdf.Length; i < padded.Length; i++) padded[i] = (byte)'\n';
+            Assert.Throws<PdfOpenException>(() => PdfDocument.Open(new CutSource(padded, pdf.Length)));
+            using (PdfDocument doc = PdfDocument.Open(new CutSource(padded, padded.Length)))
                 Assert.Equal(2, doc.PageCount);
         }
 
