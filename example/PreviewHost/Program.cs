@@ -94,8 +94,17 @@ namespace PreviewHost
                 msg.wParam = (IntPtr)e.KeyValue;
                 if (preview.TranslateAccelerator(ref msg) == 0) e.Handled = true;
             };
-            form.FormClosed += delegate { preview.Unload(); };
-            Application.Run(form);
+            bool closed = false;
+            form.FormClosed += delegate { preview.Unload(); closed = true; };
+            // Under Mono every thread with a message loop reads the one X connection; a loop here
+            // waiting on it would take the X events that the preview's UI thread waits for while
+            // it scrolls. So this thread only looks for its own messages now and then.
+            form.Show();
+            while (!closed)
+            {
+                Application.DoEvents();
+                System.Threading.Thread.Sleep(15);
+            }
             return 0;
         }
 
