@@ -18,10 +18,11 @@ namespace LandeLia
 
         public static string Start(string action, string path, string extraArgs)
         {
-            string exe = FindExecutable();
+            string name = ExecutableName();
+            string exe = FindExecutable(name);
             if (exe == null)
             {
-                Log.Write("Launcher: " + ExecutableName() + " nicht gefunden (" + Pdfium.AssemblyDirectory() + ")");
+                Log.Write("Launcher: " + name + " nicht gefunden (" + Pdfium.AssemblyDirectory() + ")");
                 return "QUADATO PDF wurde nicht gefunden - bitte die Anwendung installieren oder reparieren.";
             }
             string args = "";
@@ -55,10 +56,9 @@ namespace LandeLia
 
         // Beside the handler assembly, or in the folder above, where the pdfium search also
         // expects the application's _internal folder.
-        private static string FindExecutable()
+        private static string FindExecutable(string name)
         {
             string dir = Pdfium.AssemblyDirectory();
-            string name = ExecutableName();
             foreach (string candidate in new[] { Path.Combine(dir, name), Path.Combine(dir, "..", name) })
             {
                 string full = Path.GetFullPath(candidate);
