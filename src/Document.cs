@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 
 namespace LandeLia
@@ -74,6 +75,13 @@ namespace LandeLia
         public static PdfDocument Open(BlockSource source)
         {
             Pdfium.EnsureLoaded();
+            return OpenLoaded(source);
+        }
+
+        // On its own, so that Mono binds the pdfium calls after EnsureLoaded, not when Open is compiled.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static PdfDocument OpenLoaded(BlockSource source)
+        {
             PdfDocument doc = new PdfDocument();
             doc._source = source;
             doc._getBlock = doc.GetBlock;
