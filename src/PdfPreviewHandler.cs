@@ -556,6 +556,7 @@ namespace LandeLia
             var sw = System.Diagnostics.Stopwatch.StartNew();
             phbmp = IntPtr.Zero;
             pdwAlpha = WTS_ALPHATYPE.WTSAT_RGB;
+            bool opened = _doc == null;
             try
             {
                 EnsureDocument();
@@ -593,6 +594,12 @@ namespace LandeLia
                           ex.GetType().Name + " " + ex.Message);
                 // Rethrown so the shell receives the failure as an HRESULT after logging.
                 throw;
+            }
+            finally
+            {
+                // A document opened only for the thumbnail is closed again: the shell may release
+                // this object without Unload. A cached open error stays.
+                if (opened && _doc != null) DropDocument();
             }
         }
     }

@@ -106,8 +106,8 @@ namespace LandeLia
             _lblBrand.Font = new Font("Segoe UI", 9f, FontStyle.Bold);
             _lblBrand.Cursor = Cursors.Hand;
             _lblBrand.Click += delegate { Launch(null); };
-            _lblBrand.MouseEnter += delegate { _lblBrand.Font = new Font("Segoe UI", 9f, FontStyle.Bold | FontStyle.Underline); };
-            _lblBrand.MouseLeave += delegate { _lblBrand.Font = new Font("Segoe UI", 9f, FontStyle.Bold); };
+            _lblBrand.MouseEnter += delegate { var old = _lblBrand.Font; _lblBrand.Font = new Font("Segoe UI", 9f, FontStyle.Bold | FontStyle.Underline); if (_lblBrand.Font != old) old.Dispose(); };
+            _lblBrand.MouseLeave += delegate { var old = _lblBrand.Font; _lblBrand.Font = new Font("Segoe UI", 9f, FontStyle.Bold); if (_lblBrand.Font != old) old.Dispose(); };
             _tips.SetToolTip(_lblBrand, "In QUADATO PDF oeffnen");
 
             _btnZoomOut = MakeAction("btnZoomOut", ActionButton.Glyph.ZoomOut, "Ansicht verkleinern", "Strg+Minus oder Strg+Mausrad",

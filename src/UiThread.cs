@@ -26,6 +26,9 @@ namespace LandeLia
         /// </summary>
         public void Start()
         {
+            // A start after Stop or after a failed start must not see the earlier signal or error.
+            _ready.Reset();
+            _startError = null;
             // Background thread, so a loop that ignores ExitThread cannot keep the host process
             // alive after Stop gives up waiting.
             _thread = new Thread(Run);

@@ -172,10 +172,13 @@ namespace LandeLia.Tests
         public void J09_ThumbnailIsFirstPageScaledToCx()
         {
             var handler = new PdfPreviewHandler();
-            ((IInitializeWithFile)handler).Initialize(TestPdf.File(2), 0);
+            string path = TestPdf.File(2);
+            ((IInitializeWithFile)handler).Initialize(path, 0);
             IntPtr hbmp;
             WTS_ALPHATYPE alpha;
             ((IThumbnailProvider)handler).GetThumbnail(256, out hbmp, out alpha);
+            // The shell may release the handler without Unload, so the file must be closed already.
+            new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
             using (var image = (Bitmap)Image.FromHbitmap(hbmp))
             {
                 Assert.Equal(new Size(198, 256), image.Size);
