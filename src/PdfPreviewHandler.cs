@@ -258,7 +258,7 @@ namespace LandeLia
                 // Reparenting only when it differs avoids redundant SetParent calls on every
                 // SetRect or DoPreview.
                 if (_hwndParent != IntPtr.Zero &&
-                    (IntPtr)Native.GetParent(_control.Handle) != _hwndParent)
+                    Native.GetParent(_control.Handle) != _hwndParent)
                 {
                     Native.SetParent(_control.Handle, _hwndParent);
                 }
@@ -338,32 +338,27 @@ namespace LandeLia
             if (_control != null)
             {
                 // Steuerelement auf dem UI-Thread leeren, verbergen und freigeben.
-                MethodInvoker detach = null;
+                var control = _control;
+                // Cleared before the UI call so other members see no control while it is being
+                // torn down.
+                _control = null;
+                if (_ui != null)
                 {
-                    var control = _control;
-                    // Cleared before the UI call so other members see no control while it is being
-                    // torn down.
-                    _control = null;
-                    if (_ui != null)
+                    try
                     {
-                        try
+                        _ui.Invoke(delegate
                         {
-                            var ui = _ui;
-                            detach = delegate
+                            if (!control.IsDisposed)
                             {
-                                if (!control.IsDisposed)
-                                {
-                                    control.SetDocument(null, null);
-                                    control.Hide();
-                                    control.Dispose();
-                                }
-                            };
-                            ui.Invoke(detach);
-                        }
-                        catch (Exception ex)
-                        {
-                            Log.Write("Unload: " + ex.Message);
-                        }
+                                control.SetDocument(null, null);
+                                control.Hide();
+                                control.Dispose();
+                            }
+                        });
+                    }
+                    catch (Exception ex)
+                    {
+                        Log.Write("Unload: " + ex.Message);
                     }
                 }
             }
@@ -418,7 +413,7 @@ namespace LandeLia
                 {
                     // wParam kann 64 Bit breit sein; die Virtuelltaste steckt
                     // in den unteren 16 Bit.
-                    Keys key = (Keys)(int)(((IntPtr)pmsg.wParam).ToInt64() & 0xFFFF);
+                    Keys key = (Keys)(int)(pmsg.wParam.ToInt64() & 0xFFFF);
                     bool handled = false;
                     OnUi(delegate { handled = HasControl && _control.HandleNavigationKey(key); });
                     // Keys the control does not use fall through to the frame, so host shortcuts
