@@ -54,7 +54,7 @@ namespace LandeLia
         private readonly FlowLayoutPanel _actions = new FlowLayoutPanel();
         private readonly ContextMenuStrip _menu = new ContextMenuStrip();
 
-        private float _zoom = 1.0f;                                    // 1 = Einpassen
+        private float _zoom = ZoomMin;                                 // ZoomMin = Einpassen
         private float _renderScale;                                    // render pixels per document point, last render
         private bool _redactMode;
 
@@ -156,7 +156,7 @@ namespace LandeLia
             _miEdit = MakeMenuItem("In QUADATO PDF bearbeiten", delegate { Launch(null); });
             _miZoomIn = MakeMenuItem("Vergroessern", delegate { Zoom(ZoomStep, Point.Empty, false); });
             _miZoomOut = MakeMenuItem("Verkleinern (Ansicht)", delegate { Zoom(1f / ZoomStep, Point.Empty, false); });
-            _miFit = MakeMenuItem("Einpassen", delegate { SetZoom(1f, Point.Empty, false); });
+            _miFit = MakeMenuItem("Einpassen", delegate { SetZoom(ZoomMin, Point.Empty, false); });
             _miRedact = MakeMenuItem("Bereich schwaerzen...", delegate { if (!_redactMode) ToggleRedact(); });
             _menu.Name = "previewMenu";
             _menu.Items.AddRange(new ToolStripItem[] {
@@ -199,7 +199,7 @@ namespace LandeLia
             {
                 Zoom(e.Delta > 0 ? ZoomStep : 1f / ZoomStep, e.Location, true);
             };
-            _page.FitRequested += delegate { SetZoom(1f, Point.Empty, false); };
+            _page.FitRequested += delegate { SetZoom(ZoomMin, Point.Empty, false); };
             _page.RectDrawn += OnRectDrawn;
 
             // Page first, then the action bar: WinForms docks in reverse of the order the controls
@@ -503,7 +503,7 @@ namespace LandeLia
                     Zoom(1f / ZoomStep, Point.Empty, false); break;
                 case Keys.D0:
                 case Keys.NumPad0:
-                    SetZoom(1f, Point.Empty, false); break;
+                    SetZoom(ZoomMin, Point.Empty, false); break;
                 default:
                     return false;
             }
