@@ -198,13 +198,13 @@ namespace LandeLia
                         // drawn on top of the page content.
                         if (_form != IntPtr.Zero) Pdfium.FPDF_FFLDraw(_form, bitmap, page, 0, 0, width, height, rotate, Pdfium.FPDF_ANNOT);
                         IntPtr buf = Pdfium.FPDFBitmap_GetBuffer(bitmap);
-                        int src = Pdfium.FPDFBitmap_GetStride(bitmap);
+                        int srcStride = Pdfium.FPDFBitmap_GetStride(bitmap);
                         // Copies width * 4 bytes per row. The pdfium stride may carry padding and
                         // can differ from destStride, so rows are copied one at a time. Example:
                         // width 300 gives 1200 bytes per row.
                         UIntPtr rowBytes = (UIntPtr)(uint)(width * 4);
                         for (int y = 0; y < height; y++)
-                            Native.CopyMemory(dest + (y * destStride), buf + (y * src), rowBytes);
+                            Native.CopyMemory(dest + (y * destStride), buf + (y * srcStride), rowBytes);
                     }
                     finally { Pdfium.FPDFBitmap_Destroy(bitmap); }
                 }
